@@ -218,7 +218,7 @@ public class Store
         try
         {
             var r = await Wmsc.endSessionAsync(sessionToken, sessionId);
-            if (r.Item1 == SessionEndResult.ok) wLogger.log($"[Session] Ended a staff session left open from before this restart. (sessionId={sessionId})");
+            if (r.Item1 == SessionEndResult.Ok) wLogger.log($"[Session] Ended a staff session left open from before this restart. (sessionId={sessionId})");
             else wLogger.log($"[Session] Failed to end a staff session left open from before this restart. The counter will close it after the grace period. (sessionId={sessionId}, result={r.Item1})");
         }
         catch (Exception e)

@@ -91,7 +91,7 @@ namespace TelneRen.Windows
 			var liveSession = Store.getLiveSession();
 			if (liveSession == null)
 				return;
-			if (liveSession.pendingReason == SessionPendingReason.SeatMove) {
+			if (liveSession.pendingReason == PendingReason.SeatMove) {
 				_sawPending = true;
 				return;
 			}
@@ -139,7 +139,7 @@ namespace TelneRen.Windows
 			cancelButton.IsEnabled = false;
 			try {
 				var result = (await Wmsc.seatMoveAsync(SeatMoveMode.Cancel, _session.sessionToken ?? "", _session._id ?? "")).Item1;
-				if (result != SeatMoveResult.Success) {
+				if (result != SeatMoveResult.Ok) {
 					_isSending = false;
 					cancelButton.IsEnabled = true;
 					messageText.Text = L.i[Wmsc.getSeatMoveMessageKey(result)];

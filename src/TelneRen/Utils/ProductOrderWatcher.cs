@@ -124,7 +124,7 @@ namespace TelneRen.Utils
             }
 
             apply(res.Value.list, res.Value.walletMain, res.Value.walletBonus);
-            if (res.Value.result != ProductOrderResult.Success)
+            if (res.Value.result != ProductOrderResult.Ok)
             {
                 _pendingOrderId = "";
                 _pendingLines = new List<Wmsc.OrderLineRequest>();

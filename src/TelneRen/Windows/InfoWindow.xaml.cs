@@ -8,7 +8,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
 using wLibrary;
-using Wmsc;
+using static Wmsc;
 
 namespace TelneRen.Windows;
 

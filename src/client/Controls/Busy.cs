@@ -11,7 +11,7 @@ namespace TelneRen.Controls;
 /// </summary>
 public static class Busy
 {
-    public static async Task<T> runAsync<T>(System.Windows.Window owner, string message, Func<Task<T>> action)
+    public static async Task<T> runAsync<T>(System.Windows.Window owner, string message, Func<Task<T>> task)
     {
         var root = getRoot(owner);
         var cornerRadius = getCornerRadius(root);
@@ -27,7 +27,7 @@ public static class Busy
 
         try
         {
-            return await action();
+            return await task();
         }
         finally
         {
@@ -35,11 +35,11 @@ public static class Busy
         }
     }
 
-    public static Task runAsync(System.Windows.Window owner, string message, Func<Task> action)
+    public static Task runAsync(System.Windows.Window owner, string message, Func<Task> task)
     {
         return runAsync<object?>(owner, message, async () =>
         {
-            await action();
+            await task();
             return null;
         });
     }

@@ -1,0 +1,8 @@
+namespace TelneRen
+{
+    public class LanguageItem
+    {
+        public string code { get; set; } = "";
+        public string name { get; set; } = "";
+    }
+}

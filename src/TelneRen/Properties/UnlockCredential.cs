@@ -1,0 +1,14 @@
+using System.Security.Cryptography;
+using System.Text;
+using Kafe;
+
+namespace TelneRen.Properties;
+
+// 매장 해제 키(clientUnlockKey)는 해제 비밀번호의 해시다.
+public static class UnlockCredential
+{
+    public static bool verify(string password, string unlockKey)
+        => CryptographicOperations.FixedTimeEquals(
+            Encoding.ASCII.GetBytes(ClientAccountCredential.hash(password)),
+            Encoding.ASCII.GetBytes(unlockKey.Trim().ToLowerInvariant()));
+}
