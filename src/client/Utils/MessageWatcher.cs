@@ -65,9 +65,16 @@ namespace TelneRen.Utils {
                 }
                 var page = result.Value.list;
                 var fresh = page.Where(i => !_seenIds.Contains(i.messageId)).ToList();
+                // Older messages already loaded stay only when the latest page joins them without a gap
+                bool joins = !result.Value.hasMore || page.Any(i => list.Any(l => l.messageId == i.messageId));
                 long oldest = page.Count > 0 ? page[0].sentAtMs : long.MaxValue;
-                list = list.Where(i => i.sentAtMs < oldest && !page.Any(p => p.messageId == i.messageId)).Concat(page).ToList();
-                if (!_isSeeded) {
+                if (joins) {
+                    list = list.Where(i => i.sentAtMs < oldest && !page.Any(p => p.messageId == i.messageId)).Concat(page).ToList();
+                } else {
+                    list = page;
+                    _seenIds.Clear();
+                }
+                if (!joins || !_isSeeded) {
                     hasMore = result.Value.hasMore;
                 }
                 unreadCount = result.Value.unreadCount;
