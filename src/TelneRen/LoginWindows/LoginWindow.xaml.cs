@@ -5,6 +5,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
+using System.Windows.Threading;
 using Kafe;
 using TelneRen.Controls;
 using TelneRen.Models;
@@ -32,8 +33,10 @@ namespace TelneRen.Windows
 		public LoginWindow(bool isBack)
 		{
 			InitializeComponent();
-			if (isBack)
+			if (isBack) {
 				wLogger.log("[Login] Back on the login screen after a session.");
+				startAutoOff();
+			}
 
 			versionText.Text = Global.versionText;
 			fillLanguages();
@@ -65,6 +68,24 @@ namespace TelneRen.Windows
 				Store.connectionChanged -= onConnectionChanged;
 				ScreenCover.close();
 			};
+		}
+
+		// 이용을 마치고 돌아왔으면 매장이 정한 분(clientAutoOffMinutes) 뒤에 PC 를 끈다.
+		private void startAutoOff()
+		{
+			int minutes = Store.current?.clientAutoOffMinutes ?? 0;
+			if (minutes <= 0)
+				return;
+			var timer = new DispatcherTimer { Interval = TimeSpan.FromMinutes(minutes) };
+			timer.Tick += (_, _) => {
+				timer.Stop();
+				if (_isGone || _isBusy)
+					return;
+				wLogger.log($"[Login] No one used the seat for {minutes} minutes after the session. Shutting down.");
+				_ = SeatPower.runAsync(this, false);
+			};
+			timer.Start();
+			Closed += (_, _) => timer.Stop();
 		}
 
 		/// <summary>매장 설정: 0 = 화면 채우기(자르기), 1 = 화면에 맞추기(여백).</summary>
@@ -197,12 +218,17 @@ namespace TelneRen.Windows
 				showMessage(L.i["Login_ErrorEmpty"]);
 				return;
 			}
+			await loginAsync(loginId, password);
+		}
 
+		private async Task loginAsync(string loginId, string password)
+		{
 			string hash = ClientAccountCredential.hash(password);
 			_isBusy = true;
 			var result = await Busy.runAsync(this, L.i["Login_Busy"],
 				() => Wmsc.loginAsync(loginId, hash, ClientAccountCredential.legacyHash(password)));
 			_isBusy = false;
+			pwBox.Clear();
 
 			switch (result) {
 				case null:
@@ -212,21 +238,18 @@ namespace TelneRen.Windows
 					// 세션은 다음 좌석 상태로 온다.
 					_loginId = loginId;
 					_pwHash = hash;
-					pwBox.Clear();
 					messageText.Visibility = Visibility.Collapsed;
 					wLogger.log("[Login] Logged in. (loginId=" + loginId + ")");
 					break;
 				case ClientLoginResult.NotFoundOrBadPassword:
 					showMessage(L.i["Login_ErrorBadCredentials"]);
-					pwBox.Clear();
 					break;
 				case ClientLoginResult.PasswordNotSet:
+					// 비밀번호를 먼저 정하고, 정한 비밀번호로 로그인한다.
 					var window = new PasswordSetWindow(loginId) { Owner = this };
 					window.ShowDialog();
-					pwBox.Clear();
-					pwBox.Focus();
 					if (window.isDone)
-						showMessage(L.i["Login_PasswordSetDone"]);
+						await loginAsync(loginId, window.pwBox.Password);
 					break;
 				default:
 					showMessage(L.i["Login_Result" + result]);

@@ -50,7 +50,7 @@ public static class Startup
     {
         if (AppFolders.isVersioned)
         {
-            var viaCurrent = Path.Combine(AppFolders.rootDirectory, "LanrenorLauncher.exe");
+            var viaCurrent = Path.Combine(AppFolders.rootDirectory, AppFolders.launcherFileName);
             if (File.Exists(viaCurrent))
             {
                 return viaCurrent;
