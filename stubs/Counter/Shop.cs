@@ -3,6 +3,8 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.Json.Serialization;
 using Kafe;
+using Prirafen;
+using TelneRen.Utils;
 
 namespace Counter;
 
@@ -45,7 +47,7 @@ public class Member
     public long walletMain { get; set; }
     public long walletBonus { get; set; }
     public string unifiedId { get; set; } = "";
-    public List<Ticket> tickets { get; set; } = new();
+    public List<ComboTicketInfo> tickets { get; set; } = new();
 }
 
 public class Side
@@ -89,25 +91,6 @@ public class Combo
     public List<JsonObject> bundle { get; set; } = new();
 }
 
-public class Ticket
-{
-    public string comboId { get; set; } = "";
-    public string name { get; set; } = "";
-    public int leftMinutes { get; set; }
-}
-
-public class Charge
-{
-    public string chargeId { get; set; } = "";
-    public ChargeRequestKind kind { get; set; }
-    public ChargeRequestState state { get; set; }
-    public long amount { get; set; }
-    public PayMethod method { get; set; }
-    public string comboId { get; set; } = "";
-    public string comboName { get; set; } = "";
-    public long requestedAtMs { get; set; }
-}
-
 public class OrderLine
 {
     public string productId { get; set; } = "";
@@ -140,7 +123,7 @@ public class Message
 public class Session : SessionLiveInfo
 {
     [JsonIgnore] public Member? member;
-    [JsonIgnore] public List<Charge> charges = new();
+    [JsonIgnore] public List<ChargeRequestInfo> charges = new();
     [JsonIgnore] public List<Order> orders = new();
     [JsonIgnore] public List<Message> messages = new();
 }
@@ -481,7 +464,7 @@ public class Shop
     public object chargeRequest(Req r)
     {
         var s = byToken(r.token);
-        if (s?.member == null) return new { result = ChargeRequestResult.Forbidden, list = new List<Charge>() };
+        if (s?.member == null) return new { result = ChargeRequestResult.Forbidden, list = new List<ChargeRequestInfo>() };
         return new { result = chargeCall(s, r), list = s.charges };
     }
 
@@ -506,7 +489,7 @@ public class Shop
         if (kind == ChargeRequestKind.Combo && (combo == null || combo.isBlocked)) return ChargeRequestResult.NotSellable;
         if (kind == ChargeRequestKind.Combo && s.member!.tickets.Any(i => i.comboId == combo!.comboId)) return ChargeRequestResult.AlreadyOwned;
 
-        var charge = new Charge
+        var charge = new ChargeRequestInfo
         {
             chargeId = r.chargeId, kind = kind, method = method, requestedAtMs = now(),
             amount = combo?.price ?? r.amount, comboId = combo?.comboId ?? "", comboName = combo?.name ?? "",
@@ -524,11 +507,11 @@ public class Shop
     }
 
     // An approved top-up goes to the wallet; an approved combo becomes the member's ticket.
-    void give(Session s, Charge charge)
+    void give(Session s, ChargeRequestInfo charge)
     {
         charge.state = ChargeRequestState.Approved;
         if (charge.kind == ChargeRequestKind.Charge) s.member!.walletMain += charge.amount;
-        else s.member!.tickets.Add(new Ticket { comboId = charge.comboId, name = charge.comboName, leftMinutes = _seed.combos.First(i => i.comboId == charge.comboId).minutes });
+        else s.member!.tickets.Add(new ComboTicketInfo { comboId = charge.comboId, name = charge.comboName, leftMinutes = _seed.combos.First(i => i.comboId == charge.comboId).minutes });
     }
 
     public object comboList(Req r)

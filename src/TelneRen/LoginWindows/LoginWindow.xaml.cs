@@ -153,8 +153,10 @@ namespace TelneRen.Windows
 		{
 			paintStore();
 			paintNotice();
-			if (languageBox.SelectedValue as string != L.i.code)
-				fillLanguages();
+			if (languageBox.SelectedValue as string != L.i.code) {
+				fillLanguages();	// the shop's default language came in
+				paint();
+			}
 			checkSession();
 		}
 
