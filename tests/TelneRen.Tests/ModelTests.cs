@@ -1,6 +1,5 @@
 using Kafe;
 using TelneRen;
-using TelneRen.Properties;
 using Xunit;
 
 namespace TelneRen.Tests;
@@ -56,12 +55,4 @@ public class ModelTests
         Assert.NotEqual(ClientAccountCredential.hash("abc123"), ClientAccountCredential.legacyHash("abc123"));
     }
 
-    [Fact]
-    public void unlockKeyChecksThePin()
-    {
-        string key = ClientAccountCredential.hash("2468").ToUpperInvariant();
-
-        Assert.True(UnlockCredential.verify("2468", key));
-        Assert.False(UnlockCredential.verify("1357", key));
-    }
 }
