@@ -54,5 +54,4 @@ public class ModelTests
         Assert.Equal(64, ClientAccountCredential.hash("abc123").Length);
         Assert.NotEqual(ClientAccountCredential.hash("abc123"), ClientAccountCredential.legacyHash("abc123"));
     }
-
 }
