@@ -293,7 +293,6 @@ public static class Wmsc
         public string text { get; set; } = "";
         public long sentAtMs { get; set; }
         public bool fromCounter { get; set; }
-        public bool read { get; set; }
 
         public bool isFromCounter() => fromCounter;
     }
