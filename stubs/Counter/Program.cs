@@ -57,9 +57,17 @@ public static class CounterServer
             ["staff/power"] = shop.staffPower,
             ["staff/open"] = shop.staffOpen,
             ["staff/end"] = shop.staffEnd,
+            ["staff/hardware"] = shop.staffHardware,
         };
         foreach (var (name, call) in calls)
-            app.MapPost("/" + name, (Req req) => { lock (shop) return Results.Json(call(req)); });
+            app.MapPost("/" + name, (Req req) =>
+            {
+                lock (shop)
+                {
+                    shop.tick();
+                    return Results.Json(call(req));
+                }
+            });
         return app;
     }
 }
@@ -98,6 +106,7 @@ public class Req
     public string unifiedPwHash { get; set; } = "";
     public long endedAtMs { get; set; }
     public JsonElement? report { get; set; }
+    public string hardware { get; set; } = "";
     // staff
     public int seat { get; set; }
     public bool approve { get; set; }

@@ -30,9 +30,14 @@ public class Seat
     public string seatName { get; set; } = "";
     public long hourlyRate { get; set; }
     public long minimumCharge { get; set; }
+    public int seatBlock { get; set; }
+    public string reserveLoginId { get; set; } = "";
+    public long reserveUntilMs { get; set; }
     [JsonIgnore] public Session? session;
     [JsonIgnore] public SeatPowerCommand power;
     [JsonIgnore] public JsonElement? hardware;
+    [JsonIgnore] public string sensors = "";
+    [JsonIgnore] public long sensorsUntilMs;  // the seat sends its sensors with each live call until then
 }
 
 public class Member
@@ -126,14 +131,17 @@ public class Session : SessionLiveInfo
     [JsonIgnore] public List<ChargeRequestInfo> charges = new();
     [JsonIgnore] public List<Order> orders = new();
     [JsonIgnore] public List<Message> messages = new();
+    [JsonIgnore] public ComboTicketInfo? ticket;  // the combo that runs
 }
 
 public class Shop
 {
     const int _messagePage = 20, _messageMax = 500, _openChargeMax = 3;
+    const long _endSlackMs = 5_000;
 
     readonly Seed _seed;
     readonly List<Session> _sessions = new();
+    readonly HashSet<string> _walletBuys = new();  // wallet purchases are no requests; their ids answer AlreadyDone
     long _lastMs;
     int _nextId;
 
@@ -181,9 +189,12 @@ public class Shop
     {
         var result = idResult(r.loginId);
         if (result == ClientAccountResult.Ok && (r.pwHash.Length != 64 || r.name.Length == 0)) result = ClientAccountResult.InvalidInput;
+        // the unified account comes with the member when no unified account has that id
+        bool unified = result == ClientAccountResult.Ok && _seed.unified.All(i => i.loginId != r.loginId);
+        if (unified) _seed.unified.Add(new Member { loginId = r.loginId, pwHash = r.pwHash });
         if (result == ClientAccountResult.Ok)
-            _seed.members.Add(new Member { loginId = r.loginId, pwHash = r.pwHash, name = r.name, phone = r.phone, email = r.email });
-        return new { result, unified = false };
+            _seed.members.Add(new Member { loginId = r.loginId, pwHash = r.pwHash, name = r.name, phone = r.phone, email = r.email, unifiedId = unified ? r.loginId : "" });
+        return new { result, unified };
     }
 
     public object unifiedCheckId(Req r) => new
@@ -193,7 +204,8 @@ public class Shop
 
     public object unifiedLink(Req r)
     {
-        var m = byToken(r.token)?.member;
+        var s = byToken(r.token);
+        var m = s?.member;
         var central = _seed.unified.FirstOrDefault(i => i.loginId == r.loginId);
         var result = m == null ? ClientAccountResult.Forbidden
             : m.unifiedId.Length > 0 ? ClientAccountResult.AlreadyLinked
@@ -202,7 +214,7 @@ public class Shop
                 : (central != null && central.pwHash == r.pwHash ? ClientAccountResult.Ok : ClientAccountResult.NotFoundOrBadPassword);
         if (result != ClientAccountResult.Ok) return new { result, unifiedId = "" };
         if (central == null) _seed.unified.Add(new Member { loginId = r.loginId, pwHash = r.pwHash });
-        m!.unifiedId = r.loginId;
+        s!.unifiedId = m!.unifiedId = r.loginId;
         return new { result, unifiedId = r.loginId };
     }
 
@@ -285,6 +297,7 @@ public class Shop
             segmentStartMs = now(),
             hourlyRate = m == null ? 0 : seat.hourlyRate,
             minimumCharge = m == null ? 0 : seat.minimumCharge,
+            seatMoveWaitMinutes = storeInt("seatMoveWaitMinutes"),
         };
         _sessions.Add(session);
         place(session, seat);
@@ -314,30 +327,61 @@ public class Shop
         s.pendingSinceMs = 0;
     }
 
+    // What the counter does with time on its own, before each call: screen-lock ends, money used up past the
+    // charge wait, pauses and seat moves past their deadlines, combos past their end.
+    public void tick()
+    {
+        long nowMs = now();
+        foreach (var s in _sessions.ToList())
+        {
+            bool pending = s.state == SessionState.Pending;
+            long balance = (s.member?.walletMain ?? 0) + (s.member?.walletBonus ?? 0) + s.chargedVnd;
+            long endMs = Billing.exhaustMsWithSwitch(s.segmentStartMs, s.settledMinuteVnd, s.hourlyRate, s.comboSwitchMs, s.switchRate, balance);
+            if (s.autoEndMs > 0 && nowMs >= s.autoEndMs) end(s, s.autoEndMs);
+            else if (Billing.billingNowMs(nowMs, pending, s.pendingSinceMs) >= endMs
+                && nowMs - _endSlackMs >= Billing.chargeWaitDeadlineMs(endMs, storeInt("chargeWaitMinutes"))) end(s, endMs);
+            else if (pending && s.pendingReason == PendingReason.Paused && nowMs >= Billing.seatMoveDeadlineMs(s.pendingSinceMs, s.pauseMinutes))
+                end(s, nowMs);
+            else if (pending && s.pendingReason == PendingReason.SeatMove && s.seatMoveWaitMinutes > 0
+                && nowMs >= Billing.seatMoveDeadlineMs(s.pendingSinceMs, s.seatMoveWaitMinutes)) resume(s);
+            else if (!pending && s.ticket != null && nowMs < s.comboSwitchMs) s.ticket.leftMinutes = (int)((s.comboSwitchMs - nowMs + 59_999) / 60_000);
+            else if (!pending && s.ticket != null)
+            {
+                settleSegment(s, nowMs);  // the time past the combo's end at the seat's rate
+                s.member!.tickets.Remove(s.ticket);
+                (s.hourlyRate, s.switchRate, s.comboSwitchMs, s.ticket) = (s.switchRate, 0, 0, null);
+                (s.comboName, s.comboType, s.comboDurationMinutes) = ("", 0, 0);
+            }
+        }
+    }
+
     public object live(Req r)
     {
         var seat = seatOf(r.mac);
         var store = (JsonObject)_seed.store.DeepClone();
-        store["serverNowMs"] = now();
+        long nowMs = now();
+        store["serverNowMs"] = nowMs;
         store["clientMe"] = seat == null ? null : JsonSerializer.SerializeToNode(seat);
         var s = seat?.session;
         if (s?.member != null) (s.walletMain, s.walletBonus) = (s.member.walletMain, s.member.walletBonus);
         store["session"] = s == null ? null : JsonSerializer.SerializeToNode(s);
         var power = seat?.power ?? SeatPowerCommand.None;
         if (seat != null) seat.power = SeatPowerCommand.None;  // a command is given once
-        return new { store, power, hardwareWanted = false };
+        if (seat != null && r.hardware.Length > 0) seat.sensors = r.hardware;
+        return new { store, power, hardwareWanted = nowMs < (seat?.sensorsUntilMs ?? 0) };
     }
 
     public object notice(Req r) => new { text = _seed.notice };
 
     public object wallpaper(Req r) => new { data = _seed.store["hasWallpaper"]?.GetValue<bool>() == true ? _seed.image : null };
 
-    // The seat was opened with the shop's unlock password: the counter opens a staff session on it.
+    // The seat was opened with the shop's unlock password: the session left on it ends, and a staff session opens.
     public object unlockOpen(Req r)
     {
         var seat = seatOf(r.mac);
         if (seat == null) return new { result = ClientUnlockResult.NotFound };
-        if (seat.session == null) open(seat, null);
+        if (seat.session != null) end(seat.session, now());
+        open(seat, null);
         return new { result = ClientUnlockResult.Ok };
     }
 
@@ -480,7 +524,7 @@ public class Shop
             known.state = ChargeRequestState.Canceled;
             return ChargeRequestResult.Ok;
         }
-        if (known != null) return ChargeRequestResult.AlreadyDone;
+        if (known != null || _walletBuys.Contains(r.chargeId)) return ChargeRequestResult.AlreadyDone;
 
         var kind = (ChargeRequestKind)r.kind;
         var method = (PayMethod)r.method;
@@ -488,6 +532,7 @@ public class Shop
         if (kind == ChargeRequestKind.Charge && (r.amount <= 0 || method == PayMethod.Wallet)) return ChargeRequestResult.InvalidRequest;
         if (kind == ChargeRequestKind.Combo && (combo == null || combo.isBlocked)) return ChargeRequestResult.NotSellable;
         if (kind == ChargeRequestKind.Combo && s.member!.tickets.Any(i => i.comboId == combo!.comboId)) return ChargeRequestResult.AlreadyOwned;
+        if (kind == ChargeRequestKind.Combo && s.comboName.Length > 0) return ChargeRequestResult.NoRoomWhileInUse;
 
         var charge = new ChargeRequestInfo
         {
@@ -498,20 +543,35 @@ public class Shop
         {
             if (s.member!.walletMain < charge.amount) return ChargeRequestResult.Insufficient;
             s.member.walletMain -= charge.amount;
+            _walletBuys.Add(charge.chargeId);
             give(s, charge);
+            return ChargeRequestResult.Ok;
         }
-        else if (s.charges.Count(i => i.state is ChargeRequestState.Pending or ChargeRequestState.Approving) >= _openChargeMax)
+        if (s.charges.Count(i => i.state is ChargeRequestState.Pending or ChargeRequestState.Approving) >= _openChargeMax)
             return ChargeRequestResult.TooMany;
         s.charges.Add(charge);
         return ChargeRequestResult.Ok;
     }
 
-    // An approved top-up goes to the wallet; an approved combo becomes the member's ticket.
+    // An approved top-up goes to the wallet; an approved combo becomes the member's ticket, and runs when none does.
     void give(Session s, ChargeRequestInfo charge)
     {
         charge.state = ChargeRequestState.Approved;
-        if (charge.kind == ChargeRequestKind.Charge) s.member!.walletMain += charge.amount;
-        else s.member!.tickets.Add(new ComboTicketInfo { comboId = charge.comboId, name = charge.comboName, leftMinutes = _seed.combos.First(i => i.comboId == charge.comboId).minutes });
+        if (charge.kind == ChargeRequestKind.Charge)
+        {
+            s.member!.walletMain += charge.amount;
+            return;
+        }
+        var ticket = new ComboTicketInfo { comboId = charge.comboId, name = charge.comboName, leftMinutes = _seed.combos.First(i => i.comboId == charge.comboId).minutes };
+        s.member!.tickets.Add(ticket);
+        if (s.comboName.Length > 0) return;
+
+        // The seat's rate stops for the combo's minutes and comes back at comboSwitchMs.
+        settleSegment(s, Billing.billingNowMs(now(), s.state == SessionState.Pending, s.pendingSinceMs));
+        s.ticket = ticket;
+        (s.comboName, s.comboType, s.comboDurationMinutes) = (ticket.name, (int)ComboType.Duration, ticket.leftMinutes);
+        (s.switchRate, s.hourlyRate) = (s.hourlyRate, 0);
+        s.comboSwitchMs = s.segmentStartMs + ticket.leftMinutes * 60_000L;
     }
 
     public object comboList(Req r)
@@ -702,5 +762,14 @@ public class Shop
         if (s == null) return new { ok = false };
         end(s, now());
         return new { ok = true };
+    }
+
+    // The seat's last hardware report and live sensors; the seat sends its sensors for the next minute.
+    public object staffHardware(Req r)
+    {
+        var seat = seatNumbered(r.seat);
+        if (seat == null) return new { ok = false };
+        seat.sensorsUntilMs = now() + 60_000;
+        return new { ok = true, report = seat.hardware, seat.sensors };
     }
 }

@@ -14,7 +14,7 @@ public class AccountTests : CounterTest
         Assert.Equal(ClientAccountResult.Ok, await Wmsc.checkIdAsync("newguest"));
         var (result, unified) = await Wmsc.signupAsync("newguest", hash("pass123"), "New Guest", "", "");
         Assert.Equal(ClientAccountResult.Ok, result);
-        Assert.False(unified);
+        Assert.True(unified);  // the unified account came with it
         Assert.Equal(ClientAccountResult.Duplicate, await Wmsc.checkIdAsync("newguest"));
         Assert.Equal(ClientAccountResult.Duplicate, (await Wmsc.signupAsync("newguest", hash("pass123"), "Again", "", "")).result);
         Assert.NotNull(await loginAsync("newguest", "pass123"));

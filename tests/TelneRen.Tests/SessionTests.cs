@@ -28,7 +28,7 @@ public class SessionTests : CounterTest
     }
 
     [Fact]
-    public async Task aComboBoughtFromTheWalletBecomesATicket()
+    public async Task aComboBoughtFromTheWalletRunsInTheSession()
     {
         var session = await loginAsync();
         ChargeRequestWatcher.begin(session.sessionToken!);
@@ -37,7 +37,13 @@ public class SessionTests : CounterTest
         var info = (await ChargeRequestWatcher.comboListAsync())!.Value.list!;
         Assert.Equal(5_000, info.walletMain);
         Assert.Equal("day3", Assert.Single(info.tickets).comboId);
-        Assert.Equal(ChargeRequestResult.Insufficient, await ChargeRequestWatcher.buyComboWithWalletAsync("night"));
+
+        await liveAsync();
+        var live = Store.getLiveSession()!;
+        long now = ServerClock.nowMs();
+        var view = SessionCalc.calculate(live, now);
+        Assert.Equal(("Day 3h", 180L), (view.comboName, view.comboLeftMinutes));
+        Assert.Equal(view.usedAmount, SessionCalc.calculate(live, now + 3_600_000).usedAmount);  // the seat's rate stopped
         ChargeRequestWatcher.reset();
     }
 
