@@ -17,7 +17,7 @@ public static class wPowerControl
         }
         catch (Exception e)
         {
-            wLogger.log(e, "[Power] Failed to run shutdown.exe " + arguments);
+            wLogger.log(e, "[Power] Failed to run shutdown.exe. (arguments=" + arguments + ")");
         }
     }
 }

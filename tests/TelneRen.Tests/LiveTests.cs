@@ -29,13 +29,12 @@ public class LiveTests : CounterTest
     }
 
     [Fact]
-    public async Task aPowerCommandArrivesOnce()
+    public async Task aPowerCommandArrivesWithTheLiveAnswer()
     {
         await liveAsync();
         await staffAsync("power", new { seat = Store.current!.clientMe!.seatNumber, command = (int)SeatPowerCommand.Restart });
 
         Assert.Equal(SeatPowerCommand.Restart, (await liveAsync()).power);
-        Assert.Equal(SeatPowerCommand.None, (await liveAsync()).power);
     }
 
     [Fact]

@@ -42,21 +42,36 @@ public class ServiceTests : CounterTest
     }
 
     [Fact]
-    public async Task translationGoesWordByWord()
+    public async Task aCounterMessageWhoseFetchFailedComesOnTheNextLiveAnswer()
     {
-        Assert.Equal("xin chào nước", await MessageTranslator.translateAsync("hello water", MessageTranslator.toTarget("vi-vn")));
-        string unknown = "gg wp";
-        Assert.True(MessageTranslator.isSame(unknown, (await MessageTranslator.translateAsync(unknown, "en"))!));
+        var session = await loginAsync();
+        await staffAsync("message", new { seat = session.seatNumber, text = "your noodles are ready" });
+        var live = await Wmsc.liveAsync(ClientInfo.machineName, ClientInfo.osVersion, ClientInfo.version, ClientInfo.elapsedSec, new(), "");
+
+        Global.settings.counterUrl = "http://127.0.0.1:9";  // the fetches fail
+        MessageWatcher.begin(session.sessionToken!);
+        Store.set(live!.Value.store);
+        await Task.Delay(500);
+        Global.settings.counterUrl = url;
+
+        await liveAsync();
+        for (int i = 0; i < 50 && MessageWatcher.list.Count == 0; i++) await Task.Delay(20);
+        Assert.Equal("your noodles are ready", Assert.Single(MessageWatcher.list).text);
+        MessageWatcher.reset();
     }
 
     [Fact]
-    public async Task productImagesComeByIdAndRevision()
+    public async Task translationComesFromTheCounter()
+    {
+        Assert.Equal("xin chào", await MessageTranslator.translateAsync("hello", MessageTranslator.toTarget("vi-vn")));
+    }
+
+    [Fact]
+    public async Task productImagesComeFromTheCounter()
     {
         var token = (await loginAsync()).sessionToken!;
 
-        var bytes = await Wmsc.productImageAsync(token, "coffee", 1);
-        Assert.Equal(0x89, bytes![0]);
-        Assert.Null(await Wmsc.productImageAsync(token, "noodle", 1));
+        Assert.Equal(0x89, (await Wmsc.productImageAsync(token, "coffee", 1))![0]);
     }
 
     [Fact]

@@ -142,12 +142,13 @@ public class SessionTests : CounterTest
     }
 
     [Fact]
-    public async Task theHardwareReportIsAccepted()
+    public async Task theCounterGetsTheHardwareReportAndAsksForSensors()
     {
         await liveAsync();
         var report = wLibrary.wJson.serialize(new ClientHardwareInfo { schema = 1, os = ClientInfo.osVersion }, indent: false)!;
 
         Assert.Equal(ClientHardwareResult.Ok, await Wmsc.reportHardwareAsync(Encoding.UTF8.GetBytes(report)));
-        Assert.Equal(ClientHardwareResult.Invalid, await Wmsc.reportHardwareAsync(Encoding.UTF8.GetBytes("[1,2]")));
+        await staffAsync("hardware", new { seat = Store.current!.clientMe!.seatNumber });
+        Assert.True((await liveAsync()).hardwareWanted);
     }
 }

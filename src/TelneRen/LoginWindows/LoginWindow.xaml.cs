@@ -79,7 +79,8 @@ namespace TelneRen.Windows
 			var timer = new DispatcherTimer { Interval = TimeSpan.FromMinutes(minutes) };
 			timer.Tick += (_, _) => {
 				timer.Stop();
-				if (_isGone || _isBusy)
+				// 일시 정지된 세션이 손님을 기다리는 동안은 끄지 않는다.
+				if (_isGone || _isBusy || Store.getLiveSession() != null)
 					return;
 				wLogger.log($"[Login] No one used the seat for {minutes} minutes after the session. Shutting down.");
 				_ = SeatPower.runAsync(this, false);
@@ -154,7 +155,7 @@ namespace TelneRen.Windows
 			paintStore();
 			paintNotice();
 			if (languageBox.SelectedValue as string != L.i.code) {
-				fillLanguages();	// the shop's default language came in
+				fillLanguages();	// 매장의 기본 언어가 왔다
 				paint();
 			}
 			checkSession();

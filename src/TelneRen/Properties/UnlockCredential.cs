@@ -1,5 +1,3 @@
-using System.Security.Cryptography;
-using System.Text;
 using Kafe;
 
 namespace TelneRen.Properties;
@@ -8,7 +6,5 @@ namespace TelneRen.Properties;
 public static class UnlockCredential
 {
     public static bool verify(string password, string unlockKey)
-        => CryptographicOperations.FixedTimeEquals(
-            Encoding.ASCII.GetBytes(ClientAccountCredential.hash(password)),
-            Encoding.ASCII.GetBytes(unlockKey.Trim().ToLowerInvariant()));
+        => ClientAccountCredential.hash(password) == unlockKey;
 }

@@ -20,7 +20,7 @@ namespace TelneRen.Utils
             }
             catch (Exception e)
             {
-                wLogger.log(e, "[Voice] Failed to play " + path);
+                wLogger.log(e, "[Voice] Failed to play a clip. (path=" + path + ")");
             }
         }
     }

@@ -21,6 +21,7 @@ namespace TelneRen.Utils {
 
         private static string _sessionToken = "";
         private static long _appliedStamp = -1;
+        private static long _sendingStamp = -1;
         private static bool _isSeeded = false;
         private static bool _isRefreshing = false;
         private static readonly HashSet<string> _seenIds = new HashSet<string>();
@@ -36,6 +37,7 @@ namespace TelneRen.Utils {
         public static void reset() {
             _sessionToken = "";
             _appliedStamp = -1;
+            _sendingStamp = -1;
             _isSeeded = false;
             _seenIds.Clear();
             list = new List<Wmsc.MessageInfo>();
@@ -48,7 +50,7 @@ namespace TelneRen.Utils {
             if (_sessionToken.Length == 0 || session == null || session.messageStamp == _appliedStamp) {
                 return;
             }
-            _appliedStamp = session.messageStamp;
+            _sendingStamp = session.messageStamp;
             _ = refreshAsync();
         }
 
@@ -59,10 +61,13 @@ namespace TelneRen.Utils {
             }
             _isRefreshing = true;
             try {
+                long stamp = _sendingStamp;
                 var result = await Wmsc.messageListAsync(_sessionToken, 0);
                 if (result == null || result.Value.result != MessageResult.Ok) {
                     return;
                 }
+                // The stamp is applied only once its page came
+                _appliedStamp = stamp;
                 var page = result.Value.list;
                 var fresh = page.Where(i => !_seenIds.Contains(i.messageId)).ToList();
                 // Older messages already loaded stay only when the latest page joins them without a gap
@@ -97,7 +102,7 @@ namespace TelneRen.Utils {
                 return;
             }
             var result = await Wmsc.messageReadAsync(_sessionToken);
-            if (result != MessageResult.Ok) {
+            if (result != MessageResult.Ok || unreadCount == 0) {
                 return;
             }
             unreadCount = 0;
