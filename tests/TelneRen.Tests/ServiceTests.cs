@@ -39,6 +39,17 @@ public class ServiceTests : CounterTest
         Assert.Equal("hello", MessageWatcher.list[0].text);
         Assert.False(MessageWatcher.hasMore);
         MessageWatcher.reset();
+
+        MessageWatcher.begin(session.sessionToken!);
+        MessageWatcher.reset();  // the session ended while its page was on the way
+        await Task.Delay(300);
+        Assert.Empty(MessageWatcher.list);
+        MessageWatcher.begin(session.sessionToken!);
+        var sending = MessageWatcher.sendAsync("bye");
+        MessageWatcher.reset();
+        Assert.Equal(MessageResult.Ok, await sending);
+        await Task.Delay(300);
+        Assert.Empty(MessageWatcher.list);
     }
 
     [Fact]

@@ -70,6 +70,16 @@ public class SessionTests : CounterTest
         Assert.Equal(ProductOrderResult.NotSellable,
             await ProductOrderWatcher.orderAsync(new[] { new Wmsc.OrderLineRequest("noodle", 4, new()) }, PayMethod.Cash));
         ProductOrderWatcher.reset();
+
+        ProductOrderWatcher.begin(session.sessionToken!);
+        ProductOrderWatcher.reset();  // the session ended while its list was on the way
+        await Task.Delay(300);
+        Assert.Empty(ProductOrderWatcher.list);
+        ProductOrderWatcher.begin(session.sessionToken!);
+        var ordering = ProductOrderWatcher.orderAsync(new[] { new Wmsc.OrderLineRequest("coffee", 1, new()) }, PayMethod.Cash);
+        ProductOrderWatcher.reset();
+        Assert.Equal(ProductOrderResult.Ok, await ordering);
+        Assert.Empty(ProductOrderWatcher.list);
     }
 
     [Fact]

@@ -39,7 +39,7 @@ namespace TelneRen.Utils
         static long _appliedStamp = -1;
         static long _sendingStamp = -1;
 
-        // 주문·취소 세대. 보내는 중 바뀌면 보내기 직전 내역이라 반영하지 않는다.
+        // 주문·취소·세션 세대. 보내는 중 바뀌면 보내기 직전 내역이라 반영하지 않는다.
         static int _epoch;
 
         public static void begin(string sessionToken)
@@ -63,6 +63,7 @@ namespace TelneRen.Utils
             _isSeeded = false;
             _appliedStamp = -1;
             _sendingStamp = -1;
+            _epoch++;
             walletMain = 0;
             walletBonus = 0;
             list = new List<Wmsc.ProductOrderInfo>();
@@ -116,11 +117,16 @@ namespace TelneRen.Utils
             _pendingLines = sentLines;
             _pendingMethod = method;
 
+            string token = _sessionToken;
             var res = await Wmsc.productOrderAsync(ProductOrderMode.Ensure,
-                _sessionToken, _pendingOrderId, method, sentLines);
+                token, _pendingOrderId, method, sentLines);
             if (res == null)
             {
                 return ProductOrderResult.DbError; // 전송 실패 — 남아 있는 값으로 다시 보낸다
+            }
+            if (token != _sessionToken)
+            {
+                return res.Value.result; // 보내는 중 세션이 바뀌었다 — 지난 세션의 내역은 반영하지 않는다
             }
 
             apply(res.Value.list, res.Value.walletMain, res.Value.walletBonus);
@@ -148,11 +154,16 @@ namespace TelneRen.Utils
 
             _epoch++;
 
+            string token = _sessionToken;
             var res = await Wmsc.productOrderAsync(ProductOrderMode.Cancel,
-                _sessionToken, orderId, PayMethod.None, System.Array.Empty<Wmsc.OrderLineRequest>());
+                token, orderId, PayMethod.None, System.Array.Empty<Wmsc.OrderLineRequest>());
             if (res == null)
             {
                 return ProductOrderResult.DbError;
+            }
+            if (token != _sessionToken)
+            {
+                return res.Value.result;
             }
 
             apply(res.Value.list, res.Value.walletMain, res.Value.walletBonus);
@@ -188,7 +199,7 @@ namespace TelneRen.Utils
                 }
                 if (epoch != _epoch)
                 {
-                    return; // 보내는 중 주문·취소로 내역이 바뀌었다 — 서버 상태를 반영하지 않는다
+                    return; // 보내는 중 주문·취소·세션 변경으로 내역이 바뀌었다 — 서버 상태를 반영하지 않는다
                 }
 
                 // 보낼 때 본 상태를 처리했다.

@@ -62,8 +62,10 @@ namespace TelneRen.Utils {
             _isRefreshing = true;
             try {
                 long stamp = _sendingStamp;
-                var result = await Wmsc.messageListAsync(_sessionToken, 0);
-                if (result == null || result.Value.result != MessageResult.Ok) {
+                string token = _sessionToken;
+                var result = await Wmsc.messageListAsync(token, 0);
+                // A page of a session that has since ended is dropped
+                if (token != _sessionToken || result == null || result.Value.result != MessageResult.Ok) {
                     return;
                 }
                 // The stamp is applied only once its page came
@@ -101,8 +103,9 @@ namespace TelneRen.Utils {
             if (_sessionToken.Length == 0) {
                 return;
             }
-            var result = await Wmsc.messageReadAsync(_sessionToken);
-            if (result != MessageResult.Ok || unreadCount == 0) {
+            string token = _sessionToken;
+            var result = await Wmsc.messageReadAsync(token);
+            if (token != _sessionToken || result != MessageResult.Ok || unreadCount == 0) {
                 return;
             }
             unreadCount = 0;
@@ -114,8 +117,9 @@ namespace TelneRen.Utils {
             if (_sessionToken.Length == 0 || !hasMore || list.Count == 0) {
                 return false;
             }
-            var result = await Wmsc.messageListAsync(_sessionToken, list[0].sentAtMs);
-            if (result == null || result.Value.result != MessageResult.Ok) {
+            string token = _sessionToken;
+            var result = await Wmsc.messageListAsync(token, list[0].sentAtMs);
+            if (token != _sessionToken || result == null || result.Value.result != MessageResult.Ok) {
                 return false;
             }
             var older = result.Value.list.Where(i => _seenIds.Add(i.messageId)).ToList();
@@ -130,12 +134,13 @@ namespace TelneRen.Utils {
             if (_sessionToken.Length == 0) {
                 return MessageResult.Forbidden;
             }
-            var result = await Wmsc.messageSendAsync(_sessionToken, text);
+            string token = _sessionToken;
+            var result = await Wmsc.messageSendAsync(token, text);
             if (result == null) {
                 return MessageResult.DbError;
             }
             var message = result.Value.message;
-            if (result.Value.result == MessageResult.Ok && message != null && _seenIds.Add(message.messageId)) {
+            if (token == _sessionToken && result.Value.result == MessageResult.Ok && message != null && _seenIds.Add(message.messageId)) {
                 list = list.Append(message).ToList();
                 raise(null);
             }
