@@ -104,7 +104,7 @@ public static class Wmsc
 
     // ===== 세션 =====
 
-    public static Task<(SessionEndResult, SettleInfo?)> endSessionAsync(string token, string sessionId)
+    public static Task<(SessionEndResult result, SettleInfo? settle)> endSessionAsync(string token, string sessionId)
         => callAsync<(SessionEndResult, SettleInfo?)>("endSession", new { token, sessionId },
             e => (e.get<SessionEndResult>("result"), e.get<SettleInfo?>("settle")), (SessionEndResult.DbError, null));
 
@@ -117,13 +117,13 @@ public static class Wmsc
 
     public static string getPauseMessageKey(ClientPauseResult result) => "Pause_Result" + result;
 
-    public static Task<(SeatMoveResult, SeatMoveInfo?)> seatMoveAsync(SeatMoveMode mode, string token, string sessionId)
+    public static Task<(SeatMoveResult result, SeatMoveInfo? info)> seatMoveAsync(SeatMoveMode mode, string token, string sessionId)
         => callAsync<(SeatMoveResult, SeatMoveInfo?)>("seatMove", new { mode, token, sessionId },
             e => (e.get<SeatMoveResult>("result"), e.get<SeatMoveInfo?>("info")), (SeatMoveResult.DbError, null));
 
     public static string getSeatMoveMessageKey(SeatMoveResult result) => "SeatMove_Result" + result;
 
-    public static Task<(ClientScreenLockResult?, long lockMs, long autoEndMs)> screenLockAsync(string token, string sessionId, int autoEndMinutes)
+    public static Task<(ClientScreenLockResult? result, long lockMs, long autoEndMs)> screenLockAsync(string token, string sessionId, int autoEndMinutes)
         => callAsync<(ClientScreenLockResult?, long, long)>("screenLock", new { token, sessionId, autoEndMinutes },
             e => (e.get<ClientScreenLockResult>("result"), e.get<long>("lockMs"), e.get<long>("autoEndMs")), (null, 0, 0));
 

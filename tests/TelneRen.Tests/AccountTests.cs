@@ -66,6 +66,6 @@ public class AccountTests : CounterTest
         Assert.Null(await Wmsc.checkIdAsync("someone"));
         Assert.Null(await Wmsc.liveAsync("", "", "", 0, new(), ""));
         Assert.Equal(ClientPauseResult.DbError, await Wmsc.pauseAsync("t", "s"));
-        Assert.Equal(SessionEndResult.DbError, (await Wmsc.endSessionAsync("t", "s")).Item1);
+        Assert.Equal(SessionEndResult.DbError, (await Wmsc.endSessionAsync("t", "s")).result);
     }
 }

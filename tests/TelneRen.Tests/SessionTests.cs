@@ -110,8 +110,8 @@ public class SessionTests : CounterTest
         Assert.Equal(PendingReason.SeatMove, moving.pendingReason);
         Assert.Equal(info.deadlineMs, Billing.seatMoveDeadlineMs(moving.pendingSinceMs, moving.seatMoveWaitMinutes));
 
-        Assert.Equal(SeatMoveResult.Ok, (await Wmsc.seatMoveAsync(SeatMoveMode.Cancel, session.sessionToken!, session._id!)).Item1);
-        Assert.Equal(SeatMoveResult.NotPending, (await Wmsc.seatMoveAsync(SeatMoveMode.Cancel, session.sessionToken!, session._id!)).Item1);
+        Assert.Equal(SeatMoveResult.Ok, (await Wmsc.seatMoveAsync(SeatMoveMode.Cancel, session.sessionToken!, session._id!)).result);
+        Assert.Equal(SeatMoveResult.NotPending, (await Wmsc.seatMoveAsync(SeatMoveMode.Cancel, session.sessionToken!, session._id!)).result);
         Assert.Equal("SeatMove_ResultNotPending", Wmsc.getSeatMoveMessageKey(SeatMoveResult.NotPending));
     }
 
@@ -145,7 +145,7 @@ public class SessionTests : CounterTest
         Assert.Equal((SessionEndResult.Ok, 1000L), (result, settle!.finalAmount));
         await liveAsync();
         Assert.Null(Store.current!.session);
-        Assert.Equal(SessionEndResult.NotFound, (await Wmsc.endSessionAsync(session.sessionToken!, session._id!)).Item1);
+        Assert.Equal(SessionEndResult.NotFound, (await Wmsc.endSessionAsync(session.sessionToken!, session._id!)).result);
 
         var next = await loginAsync();  // the bonus paid first
         Assert.Equal((20_000L, 1000L), (next.walletMain, next.walletBonus));

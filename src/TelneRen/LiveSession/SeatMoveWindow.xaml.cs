@@ -138,7 +138,7 @@ namespace TelneRen.Windows
 			_isSending = true;
 			cancelButton.IsEnabled = false;
 			try {
-				var result = (await Wmsc.seatMoveAsync(SeatMoveMode.Cancel, _session.sessionToken ?? "", _session._id ?? "")).Item1;
+				var result = (await Wmsc.seatMoveAsync(SeatMoveMode.Cancel, _session.sessionToken ?? "", _session._id ?? "")).result;
 				if (result != SeatMoveResult.Ok) {
 					_isSending = false;
 					cancelButton.IsEnabled = true;

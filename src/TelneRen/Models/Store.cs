@@ -218,8 +218,8 @@ public class Store
         try
         {
             var r = await Wmsc.endSessionAsync(sessionToken, sessionId);
-            if (r.Item1 == SessionEndResult.Ok) wLogger.log($"[Session] Ended a staff session left open from before this restart. (sessionId={sessionId})");
-            else wLogger.log($"[Session] Failed to end a staff session left open from before this restart. The counter will close it after the grace period. (sessionId={sessionId}, result={r.Item1})");
+            if (r.result == SessionEndResult.Ok) wLogger.log($"[Session] Ended a staff session left open from before this restart. (sessionId={sessionId})");
+            else wLogger.log($"[Session] Failed to end a staff session left open from before this restart. The counter will close it after the grace period. (sessionId={sessionId}, result={r.result})");
         }
         catch (Exception e)
         {

@@ -147,16 +147,16 @@ namespace TelneRen.Windows
                 showMessage(L.i["Charge_NotConnected"], _failBrush);
                 return;
             }
-            if (result.Value.Item1 != Kafe.ClientComboListResult.Ok)
+            if (result.Value.result != Kafe.ClientComboListResult.Ok)
             {
-                showMessage(result.Value.Item1 == Kafe.ClientComboListResult.SeatNotFound
+                showMessage(result.Value.result == Kafe.ClientComboListResult.SeatNotFound
                     ? L.i["Charge_SeatNotFound"]
                     : L.i["Charge_ComboLoadFailed"], _failBrush);
                 return;
             }
 
             _isComboLoaded = true;
-            var info = result.Value.Item2;
+            var info = result.Value.list;
             _walletMain = info.walletMain;
             _walletBonus = info.walletBonus;
 

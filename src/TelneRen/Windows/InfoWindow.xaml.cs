@@ -636,19 +636,19 @@ public partial class InfoWindow : Window
 
         var result = await Busy.runAsync(this, L.i["Info_BusySettling"], () => endTask);
 
-        if (result.Item1 == SessionEndResult.Ok && result.Item2 != null)
+        if (result.result == SessionEndResult.Ok && result.settle != null)
         {
-            wLogger.log($"[Session] Settled. (sessionId={sessionId}, minutes={result.Item2.billedMinutes}, amount={result.Item2.finalAmount})");
+            wLogger.log($"[Session] Settled. (sessionId={sessionId}, minutes={result.settle.billedMinutes}, amount={result.settle.finalAmount})");
         }
         else
         {
             // DB 장애면 정산이 남지 않았을 수 있어 오프라인 종료로도 기록한다
-            if (result.Item1 == SessionEndResult.DbError)
+            if (result.result == SessionEndResult.DbError)
             {
                 OfflineEnd.record(sessionId, endedAtMs);
             }
 
-            wLogger.log($"[Session] The end request did not settle. (sessionId={sessionId}, result={result.Item1})");
+            wLogger.log($"[Session] The end request did not settle. (sessionId={sessionId}, result={result.result})");
         }
 
         goToLogin();
@@ -855,14 +855,10 @@ public partial class InfoWindow : Window
     {
         string sessionToken = string.IsNullOrEmpty(session.sessionToken) ? _account.sessionToken : session.sessionToken;
 
-        var result = await Busy.runAsync(
+        var (outcome, lockMs, autoEndMs) = await Busy.runAsync(
             this,
             L.i["Info_BusyScreenLock"],
             () => Wmsc.screenLockAsync(sessionToken, session._id ?? "", autoEndMinutes));
-
-        ClientScreenLockResult? outcome = result.Item1;
-        long serverMs = result.Item2;
-        long storeMs = result.Item3;
 
         if (outcome != ClientScreenLockResult.Ok)
         {
@@ -872,7 +868,7 @@ public partial class InfoWindow : Window
         }
 
         wLogger.log($"[ScreenLock] Locked by the guest. (sessionId={session._id}, autoEndMinutes={autoEndMinutes})");
-        ScreenLock.onLocked(session, serverMs, storeMs);
+        ScreenLock.onLocked(session, lockMs, autoEndMs);
     }
 
     // 통합 ID가 연결되지 않은 고객에게만 보인다
@@ -1086,13 +1082,10 @@ public partial class InfoWindow : Window
 
     private async Task beginSeatMoveAsync(Kafe.SessionLiveInfo session)
     {
-        var result = await Busy.runAsync(
+        var (outcome, moveInfo) = await Busy.runAsync(
             this,
             L.i["Info_BusyMoveSeat"],
             () => Wmsc.seatMoveAsync(Kafe.SeatMoveMode.Guest, session.sessionToken ?? "", session._id ?? ""));
-
-        Kafe.SeatMoveResult outcome = result.Item1;
-        SeatMoveInfo? moveInfo = result.Item2;
 
         if (outcome != Kafe.SeatMoveResult.Ok || moveInfo == null)
         {
