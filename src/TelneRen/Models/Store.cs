@@ -261,7 +261,7 @@ public class Client
     public int seatNumber { get; set; }
     public string seatName { get; set; } = "";
     public int seatBlock { get; set; }
-    public Kafe.SeatBlock getSeatBlock() => (Kafe.SeatBlock)(byte)seatBlock;
+    public Kafe.SeatBlock getSeatBlock() => (Kafe.SeatBlock)seatBlock;
     public string reserveLoginId { get; set; } = "";  // 예약된 회원 로그인 아이디
     public long reserveUntilMs { get; set; }  // 예약 종료 시각
     // 회원 예약 중인지 (예약 상태이고 예약한 회원이 있음)

@@ -225,12 +225,12 @@ public partial class InfoWindow : Window
     {
         string id = session._id ?? "";
 
-        if (id.Length == 0 || id == "local-unlock")
+        if (id.Length == 0 || id == UnlockOpen.sessionId)
         {
             return false;
         }
 
-        if (_sessionId.Length == 0 || _sessionId == "local-unlock")
+        if (_sessionId.Length == 0 || _sessionId == UnlockOpen.sessionId)
         {
             _sessionId = id;
             return false;
@@ -400,7 +400,7 @@ public partial class InfoWindow : Window
 
     private void updateConnection(long sinceSyncMs)
     {
-        bool isConnected = sinceSyncMs < 5000L;
+        bool isConnected = sinceSyncMs < SessionCalc.warnDisconnectMs;
         connectionDot.Fill = new SolidColorBrush(isConnected
             ? Color.FromRgb(74, 222, 128)
             : Color.FromRgb(224, 138, 106));
@@ -574,7 +574,7 @@ public partial class InfoWindow : Window
             return;
         }
 
-        if (session._id == "local-unlock")
+        if (session._id == UnlockOpen.sessionId)
         {
             // 복구 세션에는 종료할 서버 세션이 없다
             goToLogin();
@@ -622,7 +622,7 @@ public partial class InfoWindow : Window
         long endedAtMs = ServerClock.nowMs();
 
         // 서버와 연결이 끊겨 있으면 종료 시각을 오프라인 종료로 기록해 둔다.
-        if (ServerClock.sinceLastSyncMs() >= 5000L)
+        if (ServerClock.sinceLastSyncMs() >= SessionCalc.warnDisconnectMs)
         {
             OfflineEnd.record(sessionId, endedAtMs);
             Store.markSessionClosed(sessionId);
@@ -1032,7 +1032,7 @@ public partial class InfoWindow : Window
             return;
         }
 
-        if (session.pendingReason != 2)
+        if (session.pendingReason != PendingReason.SeatMove)
         {
             return;
         }
