@@ -44,7 +44,7 @@ public static class Startup
         fallbackToRunKey(exePath);
     }
 
-    // 버전 폴더 layout에서는 root의 LanrenorLauncher.exe를 등록한다.
+    // 버전 폴더 layout에서는 root의 런처(KafeLauncher.exe)를 등록한다.
     // 런처가 없거나 앱만 단독으로 돌리는 legacy layout에서는 자기 자신을 건다.
     private static string? getEntryPath()
     {

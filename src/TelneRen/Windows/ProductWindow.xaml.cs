@@ -40,7 +40,7 @@ public partial class ProductWindow : Window
     private bool isSideOverlayOpen => _sideCard is not null;
 
     private ProductCard? _sideCard;
-    private CartItem? _sideEditLine;          // null = 신규 추가, non-null = 이 줄의 시드 교체
+    private CartItem? _sideEditLine;          // null = 신규 추가, non-null = 이 줄의 사이드 교체
     private const int _decodePixelWidth = 424;
 
     private static ProductWindow? _current;
@@ -260,7 +260,7 @@ public partial class ProductWindow : Window
     }
 
     /// <summary>
-    /// 살아 있는 상품·시드의 이미지만 남기고 캐시를 정리한다.
+    /// 살아 있는 상품·사이드의 이미지만 남기고 캐시를 정리한다.
     /// </summary>
     private void sweepImages()
     {
@@ -773,7 +773,7 @@ public partial class ProductWindow : Window
         return true;
     }
 
-    // 재조회한 목록으로 시드만 갱신한다.
+    // 재조회한 목록으로 사이드만 갱신한다.
     private void refreshSides(Wmsc.ProductListInfo info)
     {
         var unitNames = new Dictionary<string, string>(StringComparer.Ordinal);
@@ -801,7 +801,7 @@ public partial class ProductWindow : Window
         {
             if (!alive.Contains(side.sideId))
             {
-                side.orderableQty = 0;        // 하나도 팔지 않는 시드 — 줄에 있으면 재고 점검에서 걸린다
+                side.orderableQty = 0;        // 하나도 팔지 않는 사이드 — 줄에 있으면 재고 점검에서 걸린다
             }
         }
         foreach (var line in _cart)
@@ -949,7 +949,7 @@ public partial class ProductWindow : Window
         updateCart();
     }
 
-    // 시드 교체. 대상 키에 같은 상품 줄이 있으면 합친다.
+    // 사이드 교체. 대상 키에 같은 상품 줄이 있으면 합친다.
     private void applyLineSides(CartItem line, ProductCard card, List<CartSide> sides)
     {
         if (!_cart.Contains(line))
@@ -978,10 +978,10 @@ public partial class ProductWindow : Window
         updateCart();
     }
 
-    // 바뀐 재고에 장바구니를 층층이 맞춘다 — 줄 → 시드 합계(perUnit×qty).
+    // 바뀐 재고에 장바구니를 층층이 맞춘다 — 줄 → 사이드 합계(perUnit×qty).
     private void fitCartToStock(List<string> changed)
     {
-        foreach (var line in _cart.ToList())        // 1. 줄의 시드가 품절·한도 미만으로 바뀌면 그 시드만 조정
+        foreach (var line in _cart.ToList())        // 1. 줄의 사이드가 품절·한도 미만으로 바뀌면 그 사이드만 조정
         {
             if (!_cardMap.TryGetValue(line.productId, out var card) || line.sides.Count == 0)
             {
@@ -1042,7 +1042,7 @@ public partial class ProductWindow : Window
             }
         }
 
-        for (int i = 0; i < _cart.Count; i++)                                       // 3. 같은 상품+같은 시드 키 줄은 다시 합친다
+        for (int i = 0; i < _cart.Count; i++)                                       // 3. 같은 상품+같은 사이드 키 줄은 다시 합친다
         {
             for (int j = _cart.Count - 1; j > i; j--)
             {
@@ -1060,7 +1060,7 @@ public partial class ProductWindow : Window
         }
     }
 
-    // ── 시드 선택 화면 ────────────────────────────────
+    // ── 사이드 선택 화면 ────────────────────────────────
 
     private void openSideOverlay(ProductCard card, CartItem? line = null)
     {
@@ -1076,7 +1076,7 @@ public partial class ProductWindow : Window
             return new SideOptionItem { side = side, maxPerUnit = max, perUnit = kept };
         }).ToList();
 
-        if (line is not null)        // 후보에서 빠진 시드도 이미 골라 둔 것은 보이게 한다
+        if (line is not null)        // 후보에서 빠진 사이드도 이미 골라 둔 것은 보이게 한다
         {
             foreach (var picked in line.sides)
             {
@@ -1103,7 +1103,7 @@ public partial class ProductWindow : Window
         sideOverlay.Visibility = Visibility.Visible;
 
         var sidePending = card.sides.Where(i => i.hasImage && i.imageRevision > 0 && i.image is null)
-            .Select(i => (i.sideId, i.imageRevision)).ToList();        // 보이는 시드는 가장 먼저
+            .Select(i => (i.sideId, i.imageRevision)).ToList();        // 보이는 사이드는 가장 먼저
         if (sidePending.Count > 0)
         {
             _imageCache.enqueue(sidePending, promote: true);
