@@ -25,6 +25,16 @@ public class SessionTests : CounterTest
         Assert.Equal(30_000, (await ChargeRequestWatcher.comboListAsync())!.Value.list!.walletMain);
         Assert.Equal(ChargeRequestResult.NotCancelable, await ChargeRequestWatcher.cancelAsync(open.chargeId));
         ChargeRequestWatcher.reset();
+
+        ChargeRequestWatcher.begin(session.sessionToken!);
+        ChargeRequestWatcher.reset();  // the session ended while its list was on the way
+        await Task.Delay(300);
+        Assert.Empty(ChargeRequestWatcher.list);
+        ChargeRequestWatcher.begin(session.sessionToken!);
+        var requesting = ChargeRequestWatcher.requestAsync(ChargeRequestKind.Charge, 10_000, PayMethod.Cash);
+        ChargeRequestWatcher.reset();
+        Assert.Equal(ChargeRequestResult.Ok, await requesting);
+        Assert.Empty(ChargeRequestWatcher.list);
     }
 
     [Fact]

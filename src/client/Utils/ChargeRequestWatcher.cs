@@ -32,7 +32,7 @@ namespace TelneRen.Utils {
         private static string _walletBuyId = "";
         private static string _walletBuyComboId = "";
         private static readonly HashSet<string> _resolvedIds = new HashSet<string>();
-        // Incremented on user operations. A poll response started before the operation is discarded.
+        // Incremented on user operations and session changes. A poll response started before the operation is discarded.
         private static int _epoch = 0;
         // The first response is used as a baseline and raises no resolved notifications.
         private static bool _isSeeded = false;
@@ -61,6 +61,7 @@ namespace TelneRen.Utils {
             _walletBuyComboId = "";
             _resolvedIds.Clear();
             _isSeeded = false;
+            _epoch++;
             list = new List<ChargeRequestInfo>();
         }
 
@@ -79,11 +80,16 @@ namespace TelneRen.Utils {
             _pendingAmount = amount;
             _pendingMethod = method;
             _pendingComboId = comboId;
-            var wmscResult = await chargeRequestAsync(ChargeRequestMode.Ensure, kind, _sessionToken, _pendingChargeId,
+            string token = _sessionToken;
+            var wmscResult = await chargeRequestAsync(ChargeRequestMode.Ensure, kind, token, _pendingChargeId,
                 amount, method, comboId);
             if (wmscResult == null) {
                 startTimer();
                 return ChargeRequestResult.DbError;
+            }
+            // The session changed while waiting: the previous session's list is not applied
+            if (token != _sessionToken) {
+                return wmscResult.Value.result;
             }
             apply(wmscResult.Value.list);
             if (wmscResult.Value.result != ChargeRequestResult.Ok) {
@@ -130,10 +136,14 @@ namespace TelneRen.Utils {
                 return ChargeRequestResult.Forbidden;
             }
             _epoch++;
+            string token = _sessionToken;
             var wmscResult = await chargeRequestAsync(ChargeRequestMode.Cancel, ChargeRequestKind.Charge,
-                _sessionToken, chargeId, 0, PayMethod.None, "");
+                token, chargeId, 0, PayMethod.None, "");
             if (wmscResult == null) {
                 return ChargeRequestResult.DbError;
+            }
+            if (token != _sessionToken) {
+                return wmscResult.Value.result;
             }
             apply(wmscResult.Value.list);
             return wmscResult.Value.result;
@@ -164,9 +174,10 @@ namespace TelneRen.Utils {
             if (_sessionToken.Length == 0) {
                 return;
             }
+            int epoch = _epoch;
             var wmscResult = await chargeRequestAsync(ChargeRequestMode.List, ChargeRequestKind.Charge,
                 _sessionToken, "", 0, PayMethod.None, "");
-            if (wmscResult == null) {
+            if (wmscResult == null || epoch != _epoch) {
                 return;
             }
             apply(wmscResult.Value.list);
