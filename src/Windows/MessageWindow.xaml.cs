@@ -367,6 +367,7 @@ public partial class MessageWindow : Window
         catch (Exception ex)
         {
             wLogger.log(ex, "[Message] Failed to load older messages.");
+            _isPrepending = false;
         }
         finally
         {

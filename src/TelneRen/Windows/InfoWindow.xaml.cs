@@ -892,6 +892,7 @@ public partial class InfoWindow : Window
 
         if (!_isStaff)
         {
+            staffNoticeBox.Visibility = Visibility.Collapsed;
             return;
         }
 

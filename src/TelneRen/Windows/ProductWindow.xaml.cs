@@ -475,7 +475,7 @@ public partial class ProductWindow : Window
 
     private void onAddToCartClick(object sender, RoutedEventArgs e)
     {
-        if (sender is not Button button || button.Tag is not ProductCard card)
+        if (sender is not Button button || button.Tag is not ProductCard card || _isOrdering)
         {
             return;
         }
@@ -498,7 +498,7 @@ public partial class ProductWindow : Window
 
     private void onIncreaseClick(object sender, RoutedEventArgs e)
     {
-        if (sender is not Button button || button.Tag is not CartItem item)
+        if (sender is not Button button || button.Tag is not CartItem item || _isOrdering)
         {
             return;
         }
@@ -538,7 +538,7 @@ public partial class ProductWindow : Window
 
     private void onDecreaseClick(object sender, RoutedEventArgs e)
     {
-        if (sender is not Button button || button.Tag is not CartItem item)
+        if (sender is not Button button || button.Tag is not CartItem item || _isOrdering)
         {
             return;
         }
@@ -555,7 +555,7 @@ public partial class ProductWindow : Window
 
     private void onRemoveCartItemClick(object sender, RoutedEventArgs e)
     {
-        if (sender is not Button button || button.Tag is not CartItem item)
+        if (sender is not Button button || button.Tag is not CartItem item || _isOrdering)
         {
             return;
         }

@@ -37,6 +37,7 @@ public partial class ScreenLockSetupWindow : Window
         Loaded += (_, _) =>
         {
             refresh();
+            if (!isOpen) return; // 좌석 이용이 끝나 refresh 가 창을 닫았다.
 
             // 바로 타이핑해 좌석 시간을 지정할 수 있도록 처음부터 사용가능 시간으로 둔다.
             long initialMin = Math.Min(_defaultMinutes, _maxMinutes);
